@@ -143,7 +143,9 @@ public partial class MilleRRS : RRS
                             await command.ExecuteNonQueryAsync();
 
                             var set_user_columns      = new List<string> { "codice_regionale", "ut_usl", "distretto_usl", "ut_cf", "indirizzo", "citta", "data_upd","mw_attivazione", "abilitazione" };
+                            command.Parameters.Clear();
                             query = @"UPDATE users SET " + string.Join(", ", set_user_columns.Select((col, i) => $"{col} = @param{i}")) + @", time_last = now_ts() WHERE data_upd < @data_upd AND userid = @userid";
+                            command.CommandText = query;
                             
                             for (int i = 0 ; i < set_user_columns.Count; i++)
                             {
@@ -187,7 +189,7 @@ public partial class MilleRRS : RRS
                 NpgsqlDataReader reader = await command.ExecuteReaderAsync();
 
                 await reader.ReadAsync();
-                if(reader.HasRows)
+                if(!reader.IsDBNull(0))
                 {
                     if(reader.GetString(0) == "1")    // maximum = privacy level --> the doctor cannot read this patient's data
                     {
@@ -198,7 +200,7 @@ public partial class MilleRRS : RRS
                 {
                     // search in users table
                     reader.Close();
-                    command.CommandText = "select rrs_attivazione  from users where pa_medi = @pa_medi;";
+                    command.CommandText = "select rrs_attivazione  from users where userid = @pa_medi;";
                     command.Parameters.AddWithValue("@pa_medi", pa_medi);
                     
                     reader = await command.ExecuteReaderAsync();                
@@ -310,7 +312,7 @@ public partial class MilleRRS : RRS
                     {
                         while (await reader.ReadAsync())
                         {
-                            return_value.Parameters[reader.GetString(1)] = reader.GetString(0);
+                            return_value.Parameters[reader.GetString(1)] = reader.IsDBNull(0) ? "" : reader.GetString(0);
                         }
                     }
                 }

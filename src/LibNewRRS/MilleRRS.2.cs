@@ -8,7 +8,7 @@ using Npgsql;
 
 public partial class MilleRRS: RRS
 {
-    public new async Task<NewRRS.Box> received_patients(NewRRS.Box b)
+    public override async Task<NewRRS.Box> received_patients(NewRRS.Box b)
     {
         string Esc(string value) => value?.Replace("'", "''");
 

@@ -68,7 +68,7 @@ using Microsoft.Extensions.Logging;
                                 var cols = Columns.Replace(",", ",f.");
                                 cols = cols.Replace("f.time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
                                 cols = "f." + cols;
-                                select = "WITH codice_filtri (codice_filtrato, time_last) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ code.Key.StringToHex() + "', " + (string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz")+ ")"))
+                                select = "WITH codice_filtri (codice_filtrato, time_last) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ EscapeSqlLiteral(code.Key) + "', " + (string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz")+ ")"))
                                 + @") 
                                                                 SELECT DISTINCT " + cols + @"
                                                                 FROM 

@@ -8,9 +8,8 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using IMVC_Doctor;
-using NewRRS.Settings;
+using static NewRRS.Settings;
 using Google.Protobuf;
-using NewRRS.DataSettings;
 using CSharpVitamins;
 
 public class Synchro
@@ -753,7 +752,7 @@ public class Synchro
             // path for the backup
             if (string.IsNullOrEmpty(path))
             {
-                path = Tools.getSylenorPath();
+                path = Tools.getMillewinPath();
             }
             path = !path.EndsWith(@"\") ? path + @"\" : path;
             path = path + @"BKP_" + DateTime.Now.ToString().Replace(" ", "_").Replace("/", "_").Replace(":", "_") + @"\";
@@ -791,7 +790,7 @@ public class Synchro
         view.set_label_description("Restore dei dati del medico da disco.");
         try
         {
-            SylenorDB.GetIstance().get_DDL_PostgresTemporary("users");
+            MillewinDB.GetIstance().get_DDL_PostgresTemporary("users");
             if (!Directory.Exists(sPath))
             {
                 return "La cartella " + sPath + " non esiste";
@@ -1004,7 +1003,7 @@ public class Synchro
 
             if (!ImgDir_Local.EndsWith(@"\"))
                 ImgDir_Local += @"\";
-            sPathImgServer = Tools.getSylenorImgdir();
+            sPathImgServer = Tools.getMillewinImgdir();
 
             foreach (KeyValuePair<string, string> codes in b.Codes)
             {
@@ -1233,15 +1232,15 @@ public class Synchro
 
                         Box return_value_received_records = await task_emit_records_changed;
 
-                        CountDupPatOnMem += Convert.ToInt32(return_value_received_records.Parameters["CountDupPatOnMem"]);
-                        CountDupPatBetweenDB += Convert.ToInt32(return_value_received_records.Parameters["CountDupPatBetweenDB"]);
+                        CountDupPatOnMem += Convert.ToInt32(return_value_received_records.Parameters.ContainsKey("CountDupPatOnMem") ? return_value_received_records.Parameters["CountDupPatOnMem"] : "0");
+                        CountDupPatBetweenDB += Convert.ToInt32(return_value_received_records.Parameters.ContainsKey("CountDupPatBetweenDB") ? return_value_received_records.Parameters["CountDupPatBetweenDB"] : "0");
 
                         // Send token of patients received without attachements ( it's done with the easy paradigm if token created other upadate the token )
                         return_value_received_records.Parameters.Clear();
                         return_value_received_records.Parameters["tipo"] = "2";
                         return_value_received_records.Parameters["origine"] = "E";
                         return_value_received_records.Parameters["time_rilascio"] = time_rilascio;
-                        if (type != synchro_type.EMIT_ALL_WITH_GETTONI)
+                        if (type != synchro_type.EMIT_ALL_WITH_GETTONI && !Settings.global.CHECK)
                         {
                             await sender.insert_tokens(return_value_received_records);
                         }

@@ -21,7 +21,7 @@ public partial class MilleRRS: RRS
 
         try
         {
-            string pa_medi = b.Parameters["pa_medi"];
+            string pa_medi = b.Parameters["userid"];
 
             string filter_query = "";
             if (b.Parameters.ContainsKey("filtered_selection") && b.Codes.Count > 0)
