@@ -91,7 +91,7 @@ public class SynchroTests : DatabaseTest
     }
 
     [Fact]
-    public async Task Emit_all_with_duplicated_does_not_merge_duplicates_while_full_does()
+    public async Task Emit_all_with_duplicated_sends_duplicates_without_merging_them()
     {
         AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
         AddPatient(Source, "P009", "0000001", "BNCNNA80E41D612Z");
@@ -151,6 +151,8 @@ public class SynchroTests : DatabaseTest
     {
         AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
         AddPatient(Source, "P002", "0000001", "VRDLCU75B03G999Y", "Verdi");
+        AddPatient(Target, "T001", "0000001", "NRIPLA90A01G702X", "Neri");
+        AddPatient(Target, "T002", "0000001", "NRIPLA90A01G702X", "Neri");
         Exec(Source, "INSERT INTO phone VALUES ('PH1', '0000001', 'Farmacia', now_ts(), now_ts())");
         Settings.global.CHECK = true;
         Settings.global.TOTAL_CONCURRENT_PATIENTS_EMIT = 1;
@@ -164,7 +166,7 @@ public class SynchroTests : DatabaseTest
             Settings.global.TOTAL_CONCURRENT_PATIENTS_EMIT = 25;
         }
 
-        Assert.Equal("0|0|0", Scalar(Target, "SELECT (SELECT count(*) FROM pazienti) || '|' || (SELECT count(*) FROM phone) || '|' || (SELECT count(*) FROM gettoni)"));
+        Assert.Equal("2|0|0", Scalar(Target, "SELECT (SELECT count(*) FROM pazienti) || '|' || (SELECT count(*) FROM phone) || '|' || (SELECT count(*) FROM gettoni)"));
         Assert.Equal("0|1", Scalar(Source, "SELECT (SELECT count(*) FROM gettoni) || '|' || (SELECT count(*) FROM users)"));
         Assert.Contains(Logger.Messages, m => m.Contains("check_table phone: 0 records to update, 1 to insert"));
     }
