@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Google.Protobuf;
-using Microsoft.Extensions.Logging;
 using NewRRS;
 using Xunit;
 
