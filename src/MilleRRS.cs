@@ -6,6 +6,7 @@ using Npgsql;
 using NpgsqlTypes;
 using CSharpVitamins;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using NewRRS;
 
@@ -542,21 +543,26 @@ public partial class MilleRRS : RRS
                     }
                 }
 
+                string[] removed_tokens = null;
                 if (query == null)
                 {
+                    // removed_tokens is a quoted, comma-separated list: its values are bound as a parameter
+                    removed_tokens = Regex.Matches(b.Parameters["removed_tokens"], "'((?:[^']|'')*)'").Cast<Match>().Select(m => m.Groups[1].Value.Replace("''", "'")).ToArray();
                     if (String.IsNullOrEmpty(Settings.global.NEWRRS_INTERVAL_TOKENS_DELETE))
                     {
 
-                        query = $@"delete from gettoni where origine = 'E' and gettone_id in ({b.Parameters["removed_tokens"]})";
+                        query = $@"delete from gettoni where origine = 'E' and gettone_id = ANY(@removed_tokens)";
                     }
                     else
                     {
-                        query = $@"delete from gettoni where origine = 'E' and gettone_id in ({b.Parameters["removed_tokens"]})";
+                        query = $@"delete from gettoni where origine = 'E' and gettone_id = ANY(@removed_tokens)";
                     }
                 }
 
                 using (var c = command = GetNpgsqlCommand(query, transaction))
                 {
+                    if (removed_tokens != null)
+                        command.Parameters.AddWithValue("@removed_tokens", removed_tokens);
 
                     var rows = await command.ExecuteNonQueryAsync();
                     return_value.Parameters["RecordsDeleted"] = rows.ToString();

@@ -66,7 +66,8 @@ public class Tools
     public static void RemoveValueFromReg(string key, string val)
     {
 
-        RegistryKey regLMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regLMachine = regBase;
 
         if (regLMachine != null)
         {
@@ -78,6 +79,7 @@ public class Tools
             regLMachine.DeleteValue(val, false);
             regLMachine.Close();
         }
+        regBase?.Close();
 
     }
 
@@ -85,7 +87,8 @@ public class Tools
     public static String getValueFromReg(String key, String val, String defaultValue = "")
     {
         string retValue = "";
-        RegistryKey regLMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regLMachine = regBase;
         if (regLMachine != null)
         {
             regLMachine = regLMachine.OpenSubKey(@"SOFTWARE\Millennium-Teltaza" + key);
@@ -93,7 +96,9 @@ public class Tools
         if (regLMachine != null)
         {
             retValue = (String)regLMachine.GetValue(val);
+            regLMachine.Close();
         }
+        regBase?.Close();
 
         return string.IsNullOrEmpty(retValue) ? defaultValue : retValue;
     }
@@ -126,7 +131,7 @@ public class Tools
             using (NpgsqlDataReader reader = cmd.ExecuteReader())
             {
                 reader.Read();
-                if (reader.GetInt32(0) == 1)
+                if (reader.GetInt32(0) >= 1)
                 {
                     isConnected = true;
                 }
@@ -138,7 +143,8 @@ public class Tools
     public static String getMillewinPath()
     {
         String MillewinPath = "";
-        RegistryKey regLMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regBase = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        RegistryKey regLMachine = regBase;
         if (regLMachine != null)
         {
             regLMachine = regLMachine.OpenSubKey(@"Software\Classes\Millewin.Server\CLSID");
@@ -147,11 +153,12 @@ public class Tools
         if (regLMachine != null)
         {
             MillewinPath = (String)regLMachine.GetValue("");
+            regLMachine.Close();
         }
 
         if (MillewinPath != null)
         {
-            regLMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            regLMachine = regBase;
             if (regLMachine != null)
             {
                 regLMachine = regLMachine.OpenSubKey(@"Software\Classes\CLSID\" + MillewinPath + @"\LocalServer32");
@@ -160,9 +167,11 @@ public class Tools
             if (regLMachine != null)
             {
                 MillewinPath = (String)regLMachine.GetValue("");
+                regLMachine.Close();
             }
         }
-        return RemoveString(MillewinPath, "MILLEPAT.EXE");
+        regBase?.Close();
+        return RemoveString(MillewinPath ?? "", "MILLEPAT.EXE");
     }
 
     public static String getMillewinImgdir()

@@ -393,14 +393,15 @@ AND n.pa_medi = m.pa_medi
                         try {
                             query = @"COPY " + t + "(" + millewin.get_DDL_Columns(t) + ") from  STDin BINARY";
                             command.CommandText = query;
+                            tran?.Save("copy_from");
                             using (var writer = await connection.BeginRawBinaryCopyAsync(query))
                                 writer.Write(b.Data[t].ToByteArray());
                         } catch (NpgsqlException pe) {
                             if (pe.Message.Contains("23505:")) {
                                 LogInformation($"{ pe.Message}");
                                 if (tran != null) {
-                                    tran.Commit();
-                                    tran = connection.BeginTransaction();
+                                    // back to before the failed copy: the earlier work and the _memory tables stay
+                                    tran.Rollback("copy_from");
                                     were_fixed_patients = true;
                                 }
                                 i = -1;
@@ -823,8 +824,8 @@ AND n.pa_medi = m.pa_medi
 
             if (!b.Parameters.ContainsKey("NoToken")) {
                 query = @"INSERT INTO gettoni ( gettone_id, origine, tipo, info_id, time_rilascio ) SELECT @gettoneid, @origine, @tipo, @info_id, @time_rilascio  WHERE 
-                                                 NOT ( EXISTS( SELECT 1 FROM delstory WHERE codice = @origine and tabella = 'accorpa_pazienti') 
-                                                 AND NOT EXISTS( SELECT 1 FROM pazienti p JOIN nos_002 n ON p.codice =n.codice WHERE pa_medi = '0000008' AND p.codice = @origine) );";
+                                                 NOT ( EXISTS( SELECT 1 FROM delstory WHERE codice = @info_id and tabella = 'accorpa_pazienti') 
+                                                 AND NOT EXISTS( SELECT 1 FROM pazienti p JOIN nos_002 n ON p.codice =n.codice WHERE pa_medi = '0000008' AND p.codice = @info_id) );";
                 command.CommandText = query;
                 command.Parameters.Add("@gettoneid", NpgsqlTypes.NpgsqlDbType.Varchar);
                 command.Parameters.Add("@origine", NpgsqlTypes.NpgsqlDbType.Varchar);
@@ -917,9 +918,11 @@ AND n.pa_medi = m.pa_medi
                     LogDebug($"Now there are n° {a.Codes.Keys.Count} duplicated patients on the target database, so fix it!");
 
                     foreach (var p in a.Codes.Keys) {
-                        await tran.CommitAsync();
-                        tran.Dispose();
-                        tran = connection.BeginTransaction();
+                        if (tran != null) {
+                            await tran.CommitAsync();
+                            tran.Dispose();
+                            tran = connection.BeginTransaction();
+                        }
                         var b1 = new NewRRS.Box();
                         b1.Parameters["insert_del_story"] = "true";
                         b1.Parameters["pa_medi"] = pa_medi;

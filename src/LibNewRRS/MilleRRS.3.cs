@@ -35,6 +35,12 @@ public partial class MilleRRS : RRS
         return string.Join(",", values.Select(value => "'" + EscapeSqlLiteral(value) + "'"));
     }
 
+    // A column name of the request as a quoted SQL identifier.
+    private static string SqlIdentifier(string name)
+    {
+        return "\"" + name.Replace("\"", "\"\"") + "\"";
+    }
+
     public override async Task<Box> now_ts(Box b)
     {
         Box return_value = new Box();
@@ -176,7 +182,8 @@ public partial class MilleRRS : RRS
             if (b.Parameters.ContainsKey("CSV") && b.Parameters["CSV"] == "true")
             {
                 string[] columns = b.Parameters["columns"].Split(',').Select(col => col.Trim()).ToArray();
-                query = $"SELECT {key}, {string.Join(", ", columns.Select(col => $"COALESCE({col}::text, '')"))} FROM {table} WHERE {key} IN ({SqlList(b.Codes.Keys)}) ORDER BY {b.Parameters["orderby"]}";
+                string orderby = string.Join(", ", b.Parameters["orderby"].Split(',').Select(col => SqlIdentifier(col.Trim())));
+                query = $"SELECT {key}, {string.Join(", ", columns.Select(col => $"COALESCE({SqlIdentifier(col)}::text, '')"))} FROM {table} WHERE {key} IN ({SqlList(b.Codes.Keys)}) ORDER BY {orderby}";
                 using (var c = command = GetNpgsqlCommand(query))
                 using (var reader = await command.ExecuteReaderAsync())
                 {

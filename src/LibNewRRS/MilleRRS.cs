@@ -40,6 +40,8 @@ using Microsoft.Extensions.Logging;
 
                 if (b.Codes.Keys.Count == 0)
                 {
+                    if (transaction != null)
+                        await transaction.CommitAsync();
                     return return_value;
                 }
                 // Check if table must copy all data
@@ -87,11 +89,8 @@ using Microsoft.Extensions.Logging;
                             else if (table == "app_queue" && b.Parameters["SyncPrescriptionsEnabled"].ToLower() == "yes") {
                                 var cols = Columns;
                                 cols=cols.Replace("time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
-                                string status;
-                                if (b.Parameters.ContainsKey("NEWRRS_APPQUEUE_STATUS"))
-                                    status = b.Parameters["NEWRRS_APPQUEUE_STATUS"];
-                                else
-                                    status =Settings.@global.NEWRRS_APPQUEUE_STATUS;
+                                // an SQL condition: taken from this program's settings, never from the request
+                                string status = Settings.@global.NEWRRS_APPQUEUE_STATUS;
 
                                 select = "WITH codice_filtri (codice_filtrato, time_last) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ code.Key.StringToHex() + "', " + (string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz") + ")"))
                                 + @") 
@@ -257,11 +256,8 @@ using Microsoft.Extensions.Logging;
                             else if (table == "app_queue" && b.Parameters["SyncPrescriptionsEnabled"].ToLower() == "yes") {
                                 var cols = Columns;
                                 cols=cols.Replace("time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
-                                string status;
-                                if (b.Parameters.ContainsKey("NEWRRS_APPQUEUE_STATUS"))
-                                    status = b.Parameters["NEWRRS_APPQUEUE_STATUS"];
-                                else
-                                    status =Settings.@global.NEWRRS_APPQUEUE_STATUS;
+                                // an SQL condition: taken from this program's settings, never from the request
+                                string status = Settings.@global.NEWRRS_APPQUEUE_STATUS;
 
                                 select = "WITH codice_filtri (codice_filtrato) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ code.Key.StringToHex() + "')")) + @") 
                                                                 SELECT " + cols + @"
@@ -379,7 +375,7 @@ using Microsoft.Extensions.Logging;
                 command = GetNpgsqlCommand("", null);
                 using (var command_search_table = command)
                 {
-                    foreach (string tb in tables )
+                    foreach (string tb in tables.Where(t => return_value.Data.ContainsKey(t)))
                     {
                         string sTemporary;
                         string sCopy;
@@ -487,7 +483,7 @@ throw e;
                     writer.Write(b.Data[tableName].ToByteArray());
                 }
             string[] keys=DB.get_Table_Keys(tableName);
-            string sPostgresCommand_CopyTo= "select " +string.Join(",", keys) + " from "+ tableName+";";
+            string sPostgresCommand_CopyTo= "select " +string.Join(",", keys) + " from "+ tableName+"_memory;";
             command.CommandText = sPostgresCommand_CopyTo;
 
             using (var reader = await command.ExecuteReaderAsync())

@@ -17,5 +17,8 @@ namespace NewRRS
         public string NEWRRS_APPQUEUE_STATUS = "coalesce(status, '') <> 'DELETED'";
         public string NEWRRS_ENABLED_SYNCHRO_ATT_MPA = "no";
         public string NEWRRS_INTERVAL_TOKENS_DELETE = "";
+        // Credentials of the developer account 0000008 (owner of the merged patients) that the synchronization writes.
+        public string DEVELOP_NOMEPASS = "develop";
+        public string DEVELOP_PAROLA = "sylenor";
     }
 }

@@ -99,6 +99,32 @@ public class MilleRRSTests : DatabaseTest
     }
 
     [Fact]
+    public async Task Emit_patients_of_no_patient_leaves_no_transaction_open()
+    {
+        await Source.emit_patients(new Box());
+
+        await Source.insert_tokens(new Box { Codes = { { "0000001", "T1" } }, Parameters = { { "tipo", "1" }, { "origine", "E" }, { "time_rilascio", "2026-01-01 10:00:00" } } });
+        Assert.Equal("1", Scalar(Source, "SELECT count(*) FROM gettoni"));
+    }
+
+    [Fact]
+    public async Task Received_patients_in_the_callers_transaction_fixes_the_clones_found_on_the_target()
+    {
+        AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
+        AddPatient(Target, "P001", "0000001", "BNCNNA80E41D612Z");
+        AddPatient(Target, "P003", "0000001", "BNCNNA80E41D612Z");
+        Box sent = await Source.emit_patients(new Box { Codes = { { "P001", "" } }, Parameters = { { "SyncPrescriptionsEnabled", "yes" } } });
+        sent.Codes["P001"] = "";
+        sent.Parameters["userid"] = "0000001";
+        sent.Parameters["SyncPrescriptionsEnabled"] = "yes";
+        sent.Parameters["BeginTransaction"] = "true";
+
+        await Target.received_patients(sent);
+
+        Assert.Equal("0000008", Scalar(Target, "SELECT pa_medi FROM nos_002 WHERE codice = 'P003'"));
+    }
+
+    [Fact]
     public async Task Write_on_log_logs_the_partner_message_at_its_level()
     {
         await Source.write_on_log(new Box { Parameters = { { "message", "hello" }, { "LogLevel", "Warning" } } });

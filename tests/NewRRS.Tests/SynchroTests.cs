@@ -131,10 +131,22 @@ public class SynchroTests : DatabaseTest
     }
 
     [Fact]
+    public async Task A_patient_that_the_target_merged_into_another_gets_no_token()
+    {
+        AddPatient(Source, "P009", "0000001", "BNCNNA80E41D612Z");
+        Exec(Target, "INSERT INTO delstory VALUES ('DS9', '', 'accorpa_pazienti', 'P009', '0000001', 'P001', now_ts(), now_ts())");
+
+        await Run("EMIT_NO_UT_STORY", "0000001");
+
+        Assert.Equal("1|0", Scalar(Target, "SELECT (SELECT count(*) FROM pazienti WHERE codice = 'P009') || '|' || (SELECT count(*) FROM gettoni WHERE info_id = 'P009')"));
+    }
+
+    [Fact]
     public async Task Delstory_deletions_reach_the_other_side()
     {
         AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
-        Exec(Source, "INSERT INTO cart_terap VALUES ('P001', 'R2', 'X', now_ts(), now_ts())");
+        Exec(Source, @"INSERT INTO cart_terap VALUES ('P001', 'R2', 'X', now_ts(), now_ts());
+                       INSERT INTO delstory VALUES ('DS0', 'R0', 'cart_terap', 'P001', '0000001', NULL, now_ts(), now_ts());");
         await Run("FULL", "0000001");
         Assert.Equal("2", Scalar(Target, "SELECT count(*) FROM cart_terap"));
 
@@ -143,7 +155,7 @@ public class SynchroTests : DatabaseTest
         await Run("FULL", "0000001");
 
         Assert.Equal("R1", Scalar(Target, "SELECT string_agg(rowid, ',') FROM cart_terap"));
-        Assert.Equal("DS1", Scalar(Target, "SELECT ds_id FROM delstory"));
+        Assert.Equal("DS0,DS1", Scalar(Target, "SELECT string_agg(ds_id, ',' ORDER BY ds_id) FROM delstory"));
     }
 
     [Fact]
@@ -191,6 +203,46 @@ public class SynchroTests : DatabaseTest
 
         Assert.Contains(Logger.Messages, m => m.Contains("too many patients"));
         Assert.Equal("P001,P002", Scalar(Target, "SELECT string_agg(codice, ',' ORDER BY codice) FROM pazienti"));
+    }
+
+    [Fact]
+    public async Task A_single_patient_over_the_maximum_size_writes_no_token_and_is_sent_later()
+    {
+        AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
+        Settings.global.MAXMESSAGESIZERGRPC = 100;
+        Settings.global.DEFAULTSYNCPRESCRIPTIONSENABLED = "no";
+        try
+        {
+            Assert.Equal("", await Run("EMIT_NO_UT_STORY", "0000001"));
+        }
+        finally
+        {
+            Settings.global.MAXMESSAGESIZERGRPC = 4 * 1024 * 1024;
+            Settings.global.DEFAULTSYNCPRESCRIPTIONSENABLED = "yes";
+        }
+        Assert.Contains(Logger.Messages, m => m.Contains("One single patient"));
+        Assert.Equal("0|0", Scalar(Target, "SELECT (SELECT count(*) FROM pazienti) || '|' || (SELECT count(*) FROM gettoni WHERE tipo = '1')"));
+
+        await Run("EMIT_NO_UT_STORY", "0000001");
+        Assert.Equal("1", Scalar(Target, "SELECT count(*) FROM pazienti"));
+    }
+
+    [Fact]
+    public async Task Each_batch_of_patients_gets_tokens_of_its_own_emit_time()
+    {
+        AddPatient(Source, "P001", "0000001", "BNCNNA80E41D612Z");
+        AddPatient(Source, "P002", "0000001", "VRDLCU75B03G999Y", "Verdi");
+        Settings.global.TOTAL_CONCURRENT_PATIENTS_EMIT = 1;
+        try
+        {
+            await Run("EMIT_NO_UT_STORY", "0000001");
+        }
+        finally
+        {
+            Settings.global.TOTAL_CONCURRENT_PATIENTS_EMIT = 25;
+        }
+
+        Assert.Equal("2", Scalar(Source, "SELECT count(DISTINCT time_rilascio) FROM gettoni WHERE tipo = '2' AND origine = 'E'"));
     }
 
     [Fact]

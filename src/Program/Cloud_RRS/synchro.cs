@@ -86,11 +86,11 @@ public class Synchro
             b.Parameters["ut_cf"] = "";
             b.Parameters["ut_usl"] = "";
             b.Parameters["distretto_usl"] = "";
-            b.Parameters["nomepass"] = "develop";
+            b.Parameters["nomepass"] = Settings.global.DEVELOP_NOMEPASS;
             b.Parameters["tipo_utente"] = "D";
             b.Parameters["mw_attivazione"] = "";
             b.Parameters["abilitazione"] = "";
-            b.Parameters["parola"] = "sylenor";
+            b.Parameters["parola"] = Settings.global.DEVELOP_PAROLA;
             await local.set_user_data(b);
         }
         view.next_record();
@@ -410,11 +410,11 @@ public class Synchro
                 b.Parameters["ut_cf"] = "";
                 b.Parameters["ut_usl"] = "";
                 b.Parameters["distretto_usl"] = "";
-                b.Parameters["nomepass"] = "develop";
+                b.Parameters["nomepass"] = Settings.global.DEVELOP_NOMEPASS;
                 b.Parameters["tipo_utente"] = "D";
                 b.Parameters["mw_attivazione"] = "";
                 b.Parameters["abilitazione"] = "";
-                b.Parameters["parola"] = "sylenor";
+                b.Parameters["parola"] = Settings.global.DEVELOP_PAROLA;
                 await remote.set_user_data(b);
                 if (type == synchro_type.FULL)
                 {
@@ -1120,6 +1120,7 @@ public class Synchro
 
         List<string> list_rowid = new List<string>();
         Task<Box> task_emit_records_changed = null;
+        string time_rilascio_pending = null;    // time of the batch whose reception is pending, for its tokens
         string[] array_rowid = list_codes.Keys.ToArray();
         count = 0;
         while (count < array_rowid.Length)
@@ -1178,6 +1179,8 @@ public class Synchro
                             continue;
                         }
                     }
+                    if (return_value.Parameters.ContainsKey("Error"))
+                        updating_data_with_error.Add(return_value.Parameters["Error"]);
 
                     #region VerifyLocalAttachments
                     // SINCRO: pazienti attachments Client
@@ -1231,6 +1234,8 @@ public class Synchro
                         // others receptions request for  1 record ==  2 seconds
 
                         Box return_value_received_records = await task_emit_records_changed;
+                        if (return_value_received_records.Parameters.ContainsKey("Error"))
+                            updating_data_with_error.Add(return_value_received_records.Parameters["Error"]);
 
                         CountDupPatOnMem += Convert.ToInt32(return_value_received_records.Parameters.ContainsKey("CountDupPatOnMem") ? return_value_received_records.Parameters["CountDupPatOnMem"] : "0");
                         CountDupPatBetweenDB += Convert.ToInt32(return_value_received_records.Parameters.ContainsKey("CountDupPatBetweenDB") ? return_value_received_records.Parameters["CountDupPatBetweenDB"] : "0");
@@ -1239,7 +1244,7 @@ public class Synchro
                         return_value_received_records.Parameters.Clear();
                         return_value_received_records.Parameters["tipo"] = "2";
                         return_value_received_records.Parameters["origine"] = "E";
-                        return_value_received_records.Parameters["time_rilascio"] = time_rilascio;
+                        return_value_received_records.Parameters["time_rilascio"] = time_rilascio_pending;
                         if (type != synchro_type.EMIT_ALL_WITH_GETTONI && !Settings.global.CHECK)
                         {
                             await sender.insert_tokens(return_value_received_records);
@@ -1262,6 +1267,7 @@ public class Synchro
                         }
                         task_emit_records_changed = receiver.received_patients(return_value);
                     }
+                    time_rilascio_pending = time_rilascio;
                 }
                 else
                 {
@@ -1283,6 +1289,8 @@ public class Synchro
                     }
                     b.Parameters["table"] = table;
                     return_value = await sender.emit_table(b);
+                    if (return_value.Parameters.ContainsKey("Error"))
+                        updating_data_with_error.Add(return_value.Parameters["Error"]);
                     if (task_emit_records_changed != null)
                     {
                         // Wait for the emit complete ok, otherwise it'll block the receiver for
@@ -1291,6 +1299,8 @@ public class Synchro
                         // others receptions request for 10 record ==  6-7-8 seconds
                         // others receptions request for  1 record ==  2 seconds
                         Box return_value_received_records = await task_emit_records_changed;
+                        if (return_value_received_records.Parameters.ContainsKey("Error"))
+                            updating_data_with_error.Add(return_value_received_records.Parameters["Error"]);
                     }
                     return_value.Parameters["pa_medi"] = pa_medi;
                     if (Settings.global.CHECK)
@@ -1312,13 +1322,15 @@ public class Synchro
         if (task_emit_records_changed != null)
         {
             return_value = await task_emit_records_changed;
+            if (return_value.Parameters.ContainsKey("Error"))
+                updating_data_with_error.Add(return_value.Parameters["Error"]);
             if (table == "pazienti" && !Settings.global.CHECK)
             {
                 CountDupPatOnMem += Convert.ToInt32(return_value.Parameters.ContainsKey("CountDupPatOnMem") ? return_value.Parameters["CountDupPatOnMem"] : "0");
                 CountDupPatBetweenDB += Convert.ToInt32(return_value.Parameters.ContainsKey("CountDupPatBetweenDB") ? return_value.Parameters["CountDupPatBetweenDB"] : "0");
                 return_value.Parameters["tipo"] = "2";
                 return_value.Parameters["origine"] = "E";
-                return_value.Parameters["time_rilascio"] = time_rilascio;
+                return_value.Parameters["time_rilascio"] = time_rilascio_pending;
                 if (type != synchro_type.EMIT_ALL_WITH_GETTONI)
                 {
                     await sender.insert_tokens(return_value);
@@ -1445,6 +1457,8 @@ public class Synchro
                             continue;
                         }
                     }
+                    if (return_value.Parameters.ContainsKey("Error"))
+                        updating_data_with_error.Add(return_value.Parameters["Error"]);
 
                     // Control for an empty Record for no Gettoni and no records_changed
                     bool is_empty_data_attachments = true;
@@ -1469,9 +1483,10 @@ public class Synchro
                         await task_backup;
                     }
                     Box ret = return_value.Clone();
+                    string file_name = sPath + table + count.ToString() + ".BKP";
                     task_backup = Task.Run(() =>
                     {
-                        using (Stream output = File.Create(sPath + table + count.ToString() + ".BKP"))
+                        using (Stream output = File.Create(file_name))
                         {
                             ret.Parameters["userid"] = pa_medi;
                             ret.WriteTo(output);
@@ -1506,9 +1521,10 @@ public class Synchro
                         await task_backup;
                     }
                     Box ret = return_value.Clone();
+                    string file_name = sPath + table + count.ToString() + ".BKP";
                     task_backup = Task.Run(() =>
                     {
-                        using (Stream output = File.Create(sPath + table + count.ToString() + ".BKP"))
+                        using (Stream output = File.Create(file_name))
                         {
                             ret.Parameters["userid"] = pa_medi;
                             ret.WriteTo(output);

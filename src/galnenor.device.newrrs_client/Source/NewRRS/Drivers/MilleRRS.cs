@@ -79,23 +79,26 @@ public partial class MilleRRS: RRS
                                                    )
                         ORDER BY 1";
 
-            command = GetNpgsqlCommand(query);
-            command.Parameters.AddWithValue("pa_medi", pa_medi ?? "");
-            if (filter_query != "")
+            using (command = GetNpgsqlCommand(query))
             {
-                int filter_index = 0;
-                foreach (var key in b.Codes)
-                    command.Parameters.AddWithValue("filter_code" + filter_index++, key.Key);
-            }
+                command.Parameters.AddWithValue("pa_medi", pa_medi ?? "");
+                if (filter_query != "")
+                {
+                    int filter_index = 0;
+                    foreach (var key in b.Codes)
+                        command.Parameters.AddWithValue("filter_code" + filter_index++, key.Key);
+                }
             
-            NpgsqlDataReader reader = await command.ExecuteReaderAsync();
+                using (NpgsqlDataReader reader = await command.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                    {
+                        return_value.Codes[reader.GetString(1)] = reader.GetString(0); //Key = cliclone  Value = cliobsolete
+                    }
 
-            while (await reader.ReadAsync())
-            {
-                return_value.Codes[reader.GetString(1)] = reader.GetString(0); //Key = cliclone  Value = cliobsolete
+                    await reader.CloseAsync();
+                }
             }
-
-            await reader.CloseAsync();
         }
         catch (Exception ex)
         {
@@ -176,23 +179,26 @@ public partial class MilleRRS: RRS
                                                    )
                         ORDER BY 1";
 
-            command = GetNpgsqlCommand(query);
-            command.Parameters.AddWithValue("pa_medi", pa_medi ?? "");
-            if (filter_query != "")
+            using (command = GetNpgsqlCommand(query))
             {
-                int filter_index = 0;
-                foreach (var code in b.Codes)
-                    command.Parameters.AddWithValue("filter_code" + filter_index++, code.Key);
+                command.Parameters.AddWithValue("pa_medi", pa_medi ?? "");
+                if (filter_query != "")
+                {
+                    int filter_index = 0;
+                    foreach (var code in b.Codes)
+                        command.Parameters.AddWithValue("filter_code" + filter_index++, code.Key);
+                }
+
+                using (NpgsqlDataReader reader = await command.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                    {
+                        return_value.Codes[reader.GetString(1)] = reader.GetString(0);
+                    }
+
+                    await reader.CloseAsync();
+                }
             }
-
-            NpgsqlDataReader reader = await command.ExecuteReaderAsync();
-
-            while (await reader.ReadAsync())
-            {
-                return_value.Codes[reader.GetString(1)] = reader.GetString(0);
-            }
-
-            await reader.CloseAsync();
         }
         catch (Exception ex)
         {
@@ -218,7 +224,8 @@ public partial class MilleRRS: RRS
 
         if (request.Parameters.ContainsKey("LogLevel"))
         {
-            loglevel = (LogLevel)Enum.Parse(typeof(LogLevel), request.Parameters["LogLevel"]); ;
+            if (!Enum.TryParse(request.Parameters["LogLevel"], out loglevel))
+                loglevel = LogLevel.Information;
         }
 
         _logger.Log(loglevel, default(EventId), "[NewRRS] Partner Message [" + UserId + "] [" + IP + "] " + message, null, (state, exception) => { return state.ToString(); });
