@@ -123,7 +123,7 @@ public class Tools
 
     public static Boolean checkTableExists(NpgsqlConnection connection, string tablename)
     {
-        Boolean isConnected = false;
+        Boolean exists = false;
         using (var cmd = new NpgsqlCommand(@"SELECT COUNT(*) FROM information_schema.tables 
  WHERE table_name = @tablename", connection))
         {
@@ -133,11 +133,11 @@ public class Tools
                 reader.Read();
                 if (reader.GetInt32(0) >= 1)
                 {
-                    isConnected = true;
+                    exists = true;
                 }
             }
         }
-        return isConnected;
+        return exists;
     }
 
     public static String getMillewinPath()

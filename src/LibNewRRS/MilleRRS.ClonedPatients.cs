@@ -259,11 +259,7 @@ public partial class MilleRRS: RRS
 
                     object dbRet = existclone_command.ExecuteScalar();
 
-                    if (dbRet != null && dbRet != DBNull.Value)
-                    {
-                        string lata_clone = (string)dbRet;
-                    }
-                    else
+                    if (dbRet == null || dbRet == DBNull.Value)
                     {
                         existclone_command.Dispose();
                         continue;

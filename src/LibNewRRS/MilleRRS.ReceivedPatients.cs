@@ -12,7 +12,7 @@ public partial class MilleRRS: RRS
     {
         string Esc(string value) => value?.Replace("'", "''");
 
-		NewRRS.Box BoxRetur=new NewRRS.Box();
+		NewRRS.Box return_value=new NewRRS.Box();
         string pa_medi = b.Parameters["userid"];
         if (UserId != "" && UserId != pa_medi)
             LogInformation($"received_patients: Guest doctor's patients, pa_medi = '{pa_medi}'");
@@ -49,10 +49,10 @@ public partial class MilleRRS: RRS
                 last_sync = rdr.GetDateTime(0).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
                 await rdr.CloseAsync();
             }
-            List<string> fastTn = new List<string>();
-			fastTn.Add("pazienti");
-            fastTn.Add("nos_002");
-            foreach (string t in fastTn) {
+            List<string> memory_tables = new List<string>();
+			memory_tables.Add("pazienti");
+            memory_tables.Add("nos_002");
+            foreach (string t in memory_tables) {
                 query = millewin.get_DDL_PostgresTemporary(t);
                 command.CommandText = query;
                 _ = await command.ExecuteNonQueryAsync();
@@ -165,21 +165,21 @@ AND n.pa_medi = m.pa_medi
                     if ((DateTime.Now-vStart).TotalSeconds > 10)
                         LogMultiLineError("Received_patietns", "attention this query take more than 10 seconds", command.CommandText, $"Total execution time: {(DateTime.Now - vStart).TotalSeconds}");
 
-                    foreach (string t in fastTn) {
+                    foreach (string t in memory_tables) {
                         string t_ddl = millewin.get_DDL_Columns(t);
                         millewin.get_Table_Keys(t);
-                        string[] ll = t_ddl.Split(new char[] { ',' });
+                        string[] columns = t_ddl.Split(new char[] { ',' });
                         foreach (var p in merge_codes) {
-                            query = $@"UPDATE {t}_memory as c SET {string.Join( ",", from string key2 in ll select $"{key2} = (CASE WHEN c.{key2} is NULL THEN m.{key2}  else c.{key2} end )")} FROM 
+                            query = $@"UPDATE {t}_memory as c SET {string.Join( ",", from string key2 in columns select $"{key2} = (CASE WHEN c.{key2} is NULL THEN m.{key2}  else c.{key2} end )")} FROM 
                                         (SELECT {t_ddl} FROM {t}_memory x WHERE x.codice = '{Esc(p.Key)}' ) AS  m WHERE c.codice = '{Esc(p.Value)}';";
                             command.CommandText = query;
                             _ = await command.ExecuteNonQueryAsync();
-                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll select $"{key2} = (CASE WHEN c.{key2} is NULL THEN m.{key2}  else c.{key2} end )")} FROM 
+                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns select $"{key2} = (CASE WHEN c.{key2} is NULL THEN m.{key2}  else c.{key2} end )")} FROM 
                                         (SELECT {t_ddl} FROM {t}_memory x WHERE x.codice = '{Esc(p.Value)}' ) AS  m WHERE c.codice = '{Esc(p.Key)}';";
                             command.CommandText = query;
                             _ = await command.ExecuteNonQueryAsync();
-                            query = $@"UPDATE {t}_memory as c SET {string.Join(",",from string key2 in ll where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
-                                        (SELECT  {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select key2?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(p.Key)}' ) AS m WHERE c.codice = '{Esc(p.Value)}' and m.data_upd > c.data_upd;";
+                            query = $@"UPDATE {t}_memory as c SET {string.Join(",",from string key2 in columns where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
+                                        (SELECT  {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select key2?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(p.Key)}' ) AS m WHERE c.codice = '{Esc(p.Value)}' and m.data_upd > c.data_upd;";
                             command.CommandText = query;
                             _ = await command.ExecuteNonQueryAsync();
                             command.CommandText = $@"DELETE FROM {t}_memory WHERE codice =  '{Esc(p.Key)}';";
@@ -384,8 +384,8 @@ AND n.pa_medi = m.pa_medi
 
                         // Rimuovo i paziente dalla tabella APP_QUEUE
                         if (whoami() != "GrpcServiceNewRRS" && t == "app_queue") {
-                            string sample = string.Join(",", from s in id_partners select $"'{StringExtensions.StringToHex(s.Key)}'");
-                            command.CommandText = $"DELETE FROM APP_QUEUE WHERE patient_id IN ({sample});";
+                            string patient_ids = string.Join(",", from s in id_partners select $"'{StringExtensions.StringToHex(s.Key)}'");
+                            command.CommandText = $"DELETE FROM APP_QUEUE WHERE patient_id IN ({patient_ids});";
                             _ = await command.ExecuteNonQueryAsync();
                         }
 
@@ -424,7 +424,7 @@ AND n.pa_medi = m.pa_medi
                         string t_ddl_with_m = t_ddl.Replace(",", ",m.");
                         t_ddl_with_m = "m." + t_ddl_with_m;
                         string[] key = millewin.get_Table_Keys(t);
-                        string[] ll = t_ddl.Split(new char[] { ',' });
+                        string[] columns = t_ddl.Split(new char[] { ',' });
 
                         if (were_fixed_patients && t == "pazienti") {
                             List<string> lista_memory = new List<string>();
@@ -486,8 +486,8 @@ AND n.pa_medi = m.pa_medi
                                     command.CommandText = query;
                                     _ = await command.ExecuteNonQueryAsync();
 
-                                    query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "patient_id" select $"{key2} = m.{key2}")} FROM (
-                                                             SELECT {string.Join(",", from string key2 in ll where key2 != null && key2 != "patient_id" select key2 ?? "")} FROM {t}_memory
+                                    query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "patient_id" select $"{key2} = m.{key2}")} FROM (
+                                                             SELECT {string.Join(",", from string key2 in columns where key2 != null && key2 != "patient_id" select key2 ?? "")} FROM {t}_memory
                                                              WHERE patient_id = '{StringExtensions.StringToHex(p.Key)}' ) AS m WHERE { string.Join(" AND ", from string key2 in key where key2 != null select $"m.{key2} = c.{key2}") } 
                                                              AND c.patient_id = '{StringExtensions.StringToHex(p.Value)}'
                                                              AND m.date_upd > c.date_upd;";
@@ -513,13 +513,13 @@ AND n.pa_medi = m.pa_medi
                                                 command.CommandText = $@"DELETE FROM delstory_memory WHERE codice = '{Esc(p.Value)}' AND accorpato_su = '{Esc(p.Value)}'";
                                                 _ = await command.ExecuteNonQueryAsync();
                                             }
-                                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
-                                                                    (SELECT  {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE 
+                                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
+                                                                    (SELECT  {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE 
                                                                     x.codice = '{Esc(p.Key)}' ) AS m 
                                                                     WHERE { string.Join(" AND ", from string key2 in key where key2 != null && key2 != "codice" select $"m.{key2} = c.{key2}") } and c.codice = '{Esc(p.Value)}' and m.data_upd > c.data_upd;";
                                         } else {
-                                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
-                                                                     (SELECT  {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x 
+                                            query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
+                                                                     (SELECT  {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x 
                                                                      WHERE x.codice = '{Esc(p.Key)}' ) AS m WHERE c.codice = '{Esc(p.Value)}' and m.data_upd > c.data_upd;";
                                         }
 
@@ -545,8 +545,8 @@ AND n.pa_medi = m.pa_medi
                                     command.CommandText = query;
                                     _ = await command.ExecuteNonQueryAsync();
 
-                                    query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "patient_id" select $"{key2} = m.{key2}")} FROM (
-                                                             SELECT {string.Join(",", from string key2 in ll where key2 != null && key2 != "patient_id" select key2 ?? "")} FROM {t}_memory
+                                    query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "patient_id" select $"{key2} = m.{key2}")} FROM (
+                                                             SELECT {string.Join(",", from string key2 in columns where key2 != null && key2 != "patient_id" select key2 ?? "")} FROM {t}_memory
                                                              WHERE patient_id = '{StringExtensions.StringToHex(mcode)}' ) AS m WHERE { string.Join(" AND ", from string key2 in key where key2 != null select $"m.{key2} = c.{key2}") } 
                                                              AND c.patient_id = '{StringExtensions.StringToHex(std_codes[mcode])}' 
                                                              AND m.date_upd > c.date_upd;";
@@ -563,8 +563,8 @@ AND n.pa_medi = m.pa_medi
                                                                     WHERE  c.codice is NULL and m.codice ='{Esc(mcode)}');";
                                         command.CommandText = query;
                                         _ = await command.ExecuteNonQueryAsync();
-                                        query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
-                                                                (SELECT  {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(mcode)}' ) AS m 
+                                        query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
+                                                                (SELECT  {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(mcode)}' ) AS m 
                                                                  WHERE { string.Join(" AND ", from string key2 in key where key2 != null && key2 != "codice" select $"m.{key2} = c.{key2}") } and c.codice = '{Esc(std_codes[mcode])}' and m.data_upd > c.data_upd;";
                                     } else {
                                         query = $@"UPDATE {t}_memory as c SET codice = '{Esc(std_codes[mcode])}' where  ( { string.Join(" , ", from string key2 in key where key2 != null select $"c.{key2}") } ) IN 
@@ -573,8 +573,8 @@ AND n.pa_medi = m.pa_medi
                                                                     WHERE  c.codice is NULL and m.codice ='{Esc(mcode)}');";
                                         command.CommandText = query;
                                         _ = await command.ExecuteNonQueryAsync();
-                                        query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
-                                                                (SELECT  {string.Join(",", from string key2 in ll where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(mcode)}' ) AS m 
+                                        query = $@"UPDATE {t}_memory as c SET {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select $"{key2} = m.{key2}")} FROM 
+                                                                (SELECT  {string.Join(",", from string key2 in columns where key2 != null && key2 != "codice" select key2 ?? "")} FROM {t}_memory x WHERE x.codice = '{Esc(mcode)}' ) AS m 
                                                                  WHERE c.codice = '{Esc(std_codes[mcode])}' and m.data_upd > c.data_upd;";
                                     }
                                     command.CommandText = query;
@@ -606,7 +606,7 @@ AND n.pa_medi = m.pa_medi
                         }
 
                         if (t == "app_queue" && b.Parameters["SyncPrescriptionsEnabled"].ToLower() == "yes") {
-                            query = $@"UPDATE {t} AS c SET {string.Join(",", from string key2 in ll select $"{key2} = m.{key2}")} FROM (SELECT {t_ddl} FROM {t}_memory) AS m 
+                            query = $@"UPDATE {t} AS c SET {string.Join(",", from string key2 in columns select $"{key2} = m.{key2}")} FROM (SELECT {t_ddl} FROM {t}_memory) AS m 
                                          WHERE { string.Join(" AND ", from string key2 in key where key2 != null select $"m.{key2} = c.{key2}") } AND m.date_upd > c.date_upd;";
                             command.CommandText = query;
                             _ = await command.ExecuteNonQueryAsync();
@@ -708,7 +708,7 @@ AND n.pa_medi = m.pa_medi
                                 }
                             }
 
-                            query = $@"UPDATE {t} as c SET {string.Join(",", from string key2 in ll select $"{key2} = m.{key2}")} FROM (SELECT {t_ddl} FROM {t}_memory) AS m 
+                            query = $@"UPDATE {t} as c SET {string.Join(",", from string key2 in columns select $"{key2} = m.{key2}")} FROM (SELECT {t_ddl} FROM {t}_memory) AS m 
                                          WHERE { string.Join(" AND ", from string key2 in key where key2 != null select $"m.{key2} = c.{key2}") } AND m.data_upd > c.data_upd;";
                             command.CommandText = query;
                             _ = await command.ExecuteNonQueryAsync();
@@ -842,7 +842,7 @@ AND n.pa_medi = m.pa_medi
                         command.Parameters["@tipo"].Value = "2";
                         command.Parameters["@info_id"].Value = code;
                         command.Parameters["@time_rilascio"].Value = DateTime.Parse(last_sync);
-                        BoxRetur.Codes[code] = ShortId;
+                        return_value.Codes[code] = ShortId;
                         _ = await command.ExecuteNonQueryAsync();
                         continue;
                     }
@@ -851,8 +851,8 @@ AND n.pa_medi = m.pa_medi
                 command.Parameters.Clear();
 
                 foreach (string code in std_codes.Keys) {
-                    BoxRetur.Parameters[code] = std_codes[code];
-                    LogInformation("received_patients return duplicated patients  " + BoxRetur.Parameters[code] + " = " + code);
+                    return_value.Parameters[code] = std_codes[code];
+                    LogInformation("received_patients return duplicated patients  " + return_value.Parameters[code] + " = " + code);
                     command.CommandText = $@"select del.ds_id from delstory del where del.tabella = 'accorpa_pazienti' and del.codice = '{Esc(code)}' and del.accorpato_su = '{Esc(std_codes[code])}' and del.userid =  '{Esc(pa_medi)}'";
 
                     rdr = await command.ExecuteReaderAsync();
@@ -876,8 +876,8 @@ AND n.pa_medi = m.pa_medi
 
                 foreach (string code in merge_codes.Keys) {
                     var p1 = code;
-                    BoxRetur.Parameters[p1] = merge_codes[p1];
-                    LogInformation($"received_patients return duplicated patients merge on memory    '{BoxRetur.Parameters[p1]}' = '{p1}'");
+                    return_value.Parameters[p1] = merge_codes[p1];
+                    LogInformation($"received_patients return duplicated patients merge on memory    '{return_value.Parameters[p1]}' = '{p1}'");
 
                     var ds_id_target = merge_codes[p1];
                     if (std_codes.ContainsKey(merge_codes[p1]))
@@ -912,12 +912,12 @@ AND n.pa_medi = m.pa_medi
                 foreach (var pair in id_after_clone)
                     sub.Codes[pair.Key] = "";
 
-                NewRRS.Box a = await get_code_cloned_patients(sub);
+                NewRRS.Box cloned = await get_code_cloned_patients(sub);
 
-                if (a.Codes.Count > 0) {
-                    LogDebug($"Now there are n° {a.Codes.Keys.Count} duplicated patients on the target database, so fix it!");
+                if (cloned.Codes.Count > 0) {
+                    LogDebug($"Now there are n° {cloned.Codes.Keys.Count} duplicated patients on the target database, so fix it!");
 
-                    foreach (var p in a.Codes.Keys) {
+                    foreach (var p in cloned.Codes.Keys) {
                         if (tran != null) {
                             await tran.CommitAsync();
                             tran.Dispose();
@@ -926,7 +926,7 @@ AND n.pa_medi = m.pa_medi
                         var b1 = new NewRRS.Box();
                         b1.Parameters["insert_del_story"] = "true";
                         b1.Parameters["pa_medi"] = pa_medi;
-                        b1.Codes[p] = a.Codes[p];
+                        b1.Codes[p] = cloned.Codes[p];
                         await fix_cloned_patients(b1);
                     }
                 }
@@ -935,9 +935,9 @@ AND n.pa_medi = m.pa_medi
             if (tran != null)
                 await tran.CommitAsync();
 
-            BoxRetur.Parameters["CountDupPatOnMem"] = merge_codes.Count.ToString();
-            BoxRetur.Parameters["CountDupPatBetweenDB"] = std_codes.Count.ToString();
-            LogInformation((!was_copy_from ? "Insert-Update" : "Copy From") + $"mode, Received_patients execution time: { DateTime.Now - start_time} sizing in: {b.CalculateSize()} sizing out: {BoxRetur.CalculateSize()}");
+            return_value.Parameters["CountDupPatOnMem"] = merge_codes.Count.ToString();
+            return_value.Parameters["CountDupPatBetweenDB"] = std_codes.Count.ToString();
+            LogInformation((!was_copy_from ? "Insert-Update" : "Copy From") + $"mode, Received_patients execution time: { DateTime.Now - start_time} sizing in: {b.CalculateSize()} sizing out: {return_value.CalculateSize()}");
             alltables = null;
         }
         catch (Exception e)
@@ -954,6 +954,6 @@ AND n.pa_medi = m.pa_medi
                 LogError($"Error receiving patient: {code}");
             throw bb;
         }
-        return BoxRetur;
+        return return_value;
     }
 }
