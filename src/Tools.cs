@@ -302,7 +302,7 @@ public class Tools
     public static List<string> GetLocalSubnets(out List<string> localIPAddresses)
     {
         localIPAddresses = new List<string>();
-        var subnets = new System.Collections.Generic.List<string>();
+        var subnets = new List<string>();
 
         // Ottiene tutte le interfacce di rete
         NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();

@@ -175,7 +175,7 @@ public partial class MilleRRS : RRS
     {
         NpgsqlCommand     command = null;
         string            patient_code  =  b.Parameters["patient_code"];
-        string            pa_medi = pa_medi = b.Parameters["pa_medi"];
+        string            pa_medi = b.Parameters["pa_medi"];
         Box return_value = new Box();
         
         return_value.Parameters["result"] = "ok";
@@ -399,8 +399,7 @@ public partial class MilleRRS : RRS
 
                 if(b.Parameters.ContainsKey("set_id_sincro") == true  && b.Parameters.ContainsKey("id_sincro"))
                 {
-                    ShortGuid  sg = (ShortGuid)b.Parameters["id_sincro"];
-                    id_sincro = sg;
+                    id_sincro = (ShortGuid)b.Parameters["id_sincro"];
                 }
                 else
                 {
@@ -667,7 +666,7 @@ public partial class MilleRRS : RRS
                 await transaction.CommitAsync();
 
 
-                LogInformation($"get_emit_tokens token_type: '{b.Parameters["tipo"].ToString()}' '{MillewinDB.token.TokeName[b.Parameters["tipo"]]}' execution time: {DateTime.Now - start} sizing in: {b.CalculateSize()} sizing out: {return_value.CalculateSize()}");
+                LogInformation($"get_emit_tokens token_type: '{b.Parameters["tipo"]}' '{MillewinDB.token.TokeName[b.Parameters["tipo"]]}' execution time: {DateTime.Now - start} sizing in: {b.CalculateSize()} sizing out: {return_value.CalculateSize()}");
 
             }
             catch (System.Exception e)

@@ -90,7 +90,7 @@ using Microsoft.Extensions.Logging;
                                 var cols = Columns;
                                 cols=cols.Replace("time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
                                 // an SQL condition: taken from this program's settings, never from the request
-                                string status = Settings.@global.NEWRRS_APPQUEUE_STATUS;
+                                string status = Settings.global.NEWRRS_APPQUEUE_STATUS;
 
                                 select = "WITH codice_filtri (codice_filtrato, time_last) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ code.Key.StringToHex() + "', " + (string.IsNullOrEmpty(code.Value) ? "null::timestamptz" : "'" + EscapeSqlLiteral(code.Value) + "'::timestamptz") + ")"))
                                 + @") 
@@ -257,7 +257,7 @@ using Microsoft.Extensions.Logging;
                                 var cols = Columns;
                                 cols=cols.Replace("time_last", " now()::timestamptz AT TIME ZONE 'Europe/Rome'");
                                 // an SQL condition: taken from this program's settings, never from the request
-                                string status = Settings.@global.NEWRRS_APPQUEUE_STATUS;
+                                string status = Settings.global.NEWRRS_APPQUEUE_STATUS;
 
                                 select = "WITH codice_filtri (codice_filtrato) AS (VALUES " + string.Join(",", b.Codes.Select( (code) => "('"+ code.Key.StringToHex() + "')")) + @") 
                                                                 SELECT " + cols + @"
@@ -369,17 +369,16 @@ using Microsoft.Extensions.Logging;
             }
 
             // only when there is only one patient
-            if (b.Codes.Count == 1 &&  return_value.CalculateSize() >= Settings.@global.MAXMESSAGESIZERGRPC)
+            if (b.Codes.Count == 1 &&  return_value.CalculateSize() >= Settings.global.MAXMESSAGESIZERGRPC)
             {
                 
                 command = GetNpgsqlCommand("", null);
                 using (var command_search_table = command)
                 {
-                    foreach (string tb in tables.Where(t => return_value.Data.ContainsKey(t)))
+                    foreach (string table in tables.Where(t => return_value.Data.ContainsKey(t)))
                     {
                         string sTemporary;
                         string sCopy;
-                        string table = tb;
                         sTemporary =  DB.get_DDL_PostgresTemporary(table);
                         command_search_table.CommandText = sTemporary;
                         await command_search_table.ExecuteNonQueryAsync();
@@ -392,13 +391,13 @@ using Microsoft.Extensions.Logging;
                             writer.Write(return_value.Data[table].ToByteArray());
                         }
                         command_search_table.CommandText = "SELECT pg_total_relation_size('"+ table +"_memory')";
-                        Object oSize = (Object)command_search_table.ExecuteScalar();
+                        Object oSize = command_search_table.ExecuteScalar();
                         if(oSize != null)
                         {
                             
                                 Int64 size = Convert.ToInt64(oSize);
                                 command_search_table.CommandText = "SELECT count(*) FROM " + table+"_memory";
-                                oSize =  (Object)command_search_table.ExecuteScalar();
+                                oSize =  command_search_table.ExecuteScalar();
                                 int records = 0;
                                 if(oSize != null)        
                                     records = Convert.ToInt32(oSize);
@@ -415,12 +414,12 @@ using Microsoft.Extensions.Logging;
                 }
             }
 
-            if (!(b.Parameters.ContainsKey("NotCheckMaxSizeExceed") && b.Parameters["NotCheckMaxSizeExceed"].ToLower()=="true") && return_value.CalculateSize() >= Settings.@global.MAXMESSAGESIZERGRPC)
+            if (!(b.Parameters.ContainsKey("NotCheckMaxSizeExceed") && b.Parameters["NotCheckMaxSizeExceed"].ToLower()=="true") && return_value.CalculateSize() >= Settings.global.MAXMESSAGESIZERGRPC)
                 {
                     LogError(
                         string.Format("Emit_Patients, n°{0} patients emitted in ", b.Codes.Keys.Count)
                         + (flag_all_data ? "CopyTo direct" : "Union with select filtered on time_last")
-                        + string.Format(" mode sizing: {0} >=  {1}", return_value.CalculateSize(), Settings.@global.MAXMESSAGESIZERGRPC) 
+                        + string.Format(" mode sizing: {0} >=  {1}", return_value.CalculateSize(), Settings.global.MAXMESSAGESIZERGRPC) 
                     );
                     if (transaction != null && transaction.Connection.State == System.Data.ConnectionState.Open)
                         await transaction.RollbackAsync();

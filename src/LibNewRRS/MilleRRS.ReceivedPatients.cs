@@ -875,15 +875,14 @@ AND n.pa_medi = m.pa_medi
                 }
 
                 foreach (string code in merge_codes.Keys) {
-                    var p1 = code;
-                    return_value.Parameters[p1] = merge_codes[p1];
-                    LogInformation($"received_patients return duplicated patients merge on memory    '{return_value.Parameters[p1]}' = '{p1}'");
+                    return_value.Parameters[code] = merge_codes[code];
+                    LogInformation($"received_patients return duplicated patients merge on memory    '{return_value.Parameters[code]}' = '{code}'");
 
-                    var ds_id_target = merge_codes[p1];
-                    if (std_codes.ContainsKey(merge_codes[p1]))
-                        ds_id_target = std_codes[merge_codes[p1]];
+                    var ds_id_target = merge_codes[code];
+                    if (std_codes.ContainsKey(merge_codes[code]))
+                        ds_id_target = std_codes[merge_codes[code]];
 
-                    command.CommandText = $@"select del.ds_id from delstory del where del.tabella = 'accorpa_pazienti' and del.codice = '{Esc(p1)}' and del.accorpato_su = '{Esc(ds_id_target)}' and del.userid =  '{Esc(pa_medi)}'";
+                    command.CommandText = $@"select del.ds_id from delstory del where del.tabella = 'accorpa_pazienti' and del.codice = '{Esc(code)}' and del.accorpato_su = '{Esc(ds_id_target)}' and del.userid =  '{Esc(pa_medi)}'";
                     rdr = await command.ExecuteReaderAsync();
                     await rdr.ReadAsync();
                     if (rdr.HasRows) {
@@ -897,7 +896,7 @@ AND n.pa_medi = m.pa_medi
                         ShortGuid ShortId = ShortGuid.NewGuid();
                         command.CommandText =
                             $@"insert into delstory( ds_id, riga_id, tabella, codice, userid, data_upd, time_last, accorpato_su ) values 
-                                                 ( '{ShortId}' , '', 'accorpa_pazienti', '{Esc(p1)}', '{Esc(pa_medi)}', now()::timestamptz AT TIME ZONE 'Europe/Rome', now()::timestamptz AT TIME ZONE 'Europe/Rome', '{Esc(ds_id_target)}' )";
+                                                 ( '{ShortId}' , '', 'accorpa_pazienti', '{Esc(code)}', '{Esc(pa_medi)}', now()::timestamptz AT TIME ZONE 'Europe/Rome', now()::timestamptz AT TIME ZONE 'Europe/Rome', '{Esc(ds_id_target)}' )";
                         _ = await command.ExecuteNonQueryAsync();
                         LogDebug($"Insert accorpato_su received patients memory on delstory table: {command.CommandText}");
                     }
@@ -942,17 +941,14 @@ AND n.pa_medi = m.pa_medi
         }
         catch (Exception e)
         {
-            Exception bb = e;
-            string errMessage  = bb.Message;
-            string errStack    = bb.StackTrace.ToString();
-            LogMultiLineError("received_patients", errMessage, command?.CommandText, errStack + bb.Data?.ToString() + bb.ToString());
+            LogMultiLineError("received_patients", e.Message, command?.CommandText, e.StackTrace.ToString() + e.Data?.ToString() + e.ToString());
             if (tran?.Connection.State == System.Data.ConnectionState.Open) {
                 await tran?.RollbackAsync();
             }
 
             foreach (string code in b.Codes.Keys)
                 LogError($"Error receiving patient: {code}");
-            throw bb;
+            throw e;
         }
         return return_value;
     }

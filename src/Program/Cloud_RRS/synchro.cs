@@ -192,7 +192,7 @@ public class Synchro
 
     public async Task<String> Delete_Doctor(String pa_medi, RRS local)
     {
-        Box b = new Box(); ;
+        Box b = new Box();
         b.Parameters["userid"] = pa_medi;
         await local.delete_doctor(b);
         return "";
@@ -1007,7 +1007,7 @@ public class Synchro
 
             foreach (KeyValuePair<string, string> codes in b.Codes)
             {
-                string PathFile = codes.Key.ToString();
+                string PathFile = codes.Key;
                 if (!IsInsideFolder(ImgDir_Local, PathFile) || !IsInsideFolder(sPathImgServer, PathFile))
                 {
                     logger.LogError("VerifyLocalAttachments: attachment path outside image folder: " + PathFile);
