@@ -109,13 +109,13 @@ public class Synchro
 
         if (fix)
         {
-            // Set locking request SYNCHRONIZE for SylenorDB.token
+            // Set locking request SYNCHRONIZE for MillewinDB.token
             Box bParam = new Box();
             bParam.Parameters["info_id"] = pa_medi;
             bParam.Parameters["tipo"] = "9";
             bParam.Parameters["minuti"] = Settings.global.MAX_SYNCHRO_TIMING_MINUTES.ToString();
             await local.delete_tokens(bParam);
-            logger.LogDebug("Remove SylenorDB.token.SYNCHRONIZE  of the user that aren't valid anymore, userid: " + pa_medi);
+            logger.LogDebug("Remove MillewinDB.token.SYNCHRONIZE  of the user that aren't valid anymore, userid: " + pa_medi);
             bParam.Codes[pa_medi] = "SYNCHRO-" + pa_medi + "-9";
             bParam.Parameters["tipo"] = "9";
             bParam.Parameters["origine"] = "E";
@@ -144,21 +144,21 @@ public class Synchro
                     view.next_record();
                 }
 
-                // Remove locking request SYNCHRONIZE for SylenorDB.token                
+                // Remove locking request SYNCHRONIZE for MillewinDB.token                
                 bParam.Parameters["info_id"] = pa_medi;
                 bParam.Parameters["tipo"] = "9";
                 bParam.Parameters.Remove("minuti");  // Remove minuti value because remove of SYNCHRONIZE token
                 await local.delete_tokens(bParam);
-                logger.LogDebug("Remove SylenorDB.token.SYNCHRONIZE for userid: " + pa_medi);
+                logger.LogDebug("Remove MillewinDB.token.SYNCHRONIZE for userid: " + pa_medi);
             }
             catch
             {
-                // Remove of locking SYNCHRONIZE for SylenorDB.token
+                // Remove of locking SYNCHRONIZE for MillewinDB.token
                 bParam.Parameters.Clear();
                 bParam.Parameters["info_id"] = pa_medi;
                 bParam.Parameters["tipo"] = "9";
                 await local.delete_tokens(bParam);
-                logger.LogError("Search_Duplicated_Patients: while fixing cloned patients, error so now delete SylenorDB.token.SYNCHRONIZE for userid: " + pa_medi);
+                logger.LogError("Search_Duplicated_Patients: while fixing cloned patients, error so now delete MillewinDB.token.SYNCHRONIZE for userid: " + pa_medi);
                 throw;
             }
         }
@@ -313,7 +313,7 @@ public class Synchro
     /// <returns></returns>
     public async Task<String> Synchro_Doctor(String pa_medi, RRS local, RRS remote, synchro_type type = synchro_type.FULL, String WindowName = "", string logged_pa_medi = "")
     {
-        // Leave a token to SylenorDB if ClientNewRRS is employed
+        // Leave a token to MillewinDB if ClientNewRRS is employed
         Box b = new Box();
         Box return_value = new Box();
         try
@@ -325,12 +325,12 @@ public class Synchro
                     DBConnection = remote;
                 else
                     DBConnection = local;
-                // Set locking request SYNCHRONIZE for SylenorDB.token
+                // Set locking request SYNCHRONIZE for MillewinDB.token
                 b.Parameters["info_id"] = pa_medi;
                 b.Parameters["tipo"] = "9";
                 b.Parameters["minuti"] = Settings.global.MAX_SYNCHRO_TIMING_MINUTES.ToString();
                 await DBConnection.delete_tokens(b);
-                logger.LogDebug("Remove SylenorDB.token.SYNCHRONIZE  of the user that aren't valid anymore, userid: " + pa_medi);
+                logger.LogDebug("Remove MillewinDB.token.SYNCHRONIZE  of the user that aren't valid anymore, userid: " + pa_medi);
 
                 b.Codes[pa_medi] = "SYNCHRO-" + pa_medi + "-9";
                 b.Parameters["tipo"] = "9";
@@ -696,7 +696,7 @@ public class Synchro
             #endregion PAZIENTI RECEIVER END
             #endregion PAZIENTI
 
-            // Remove locking request SYNCHRONIZE for SylenorDB.token
+            // Remove locking request SYNCHRONIZE for MillewinDB.token
             if (local.whoami() == "ClientNewRRS" || remote.whoami() == "ClientNewRRS")
             {
                 RRS DBConnection;
@@ -708,12 +708,12 @@ public class Synchro
                 b.Parameters["info_id"] = pa_medi;
                 b.Parameters["tipo"] = "9";
                 await DBConnection.delete_tokens(b);
-                logger.LogDebug("Remove SylenorDB.token.SYNCHRONIZE for userid: " + pa_medi);
+                logger.LogDebug("Remove MillewinDB.token.SYNCHRONIZE for userid: " + pa_medi);
             }
         }
         catch
         {
-            // When error remove locking request SYNCHRONIZE for SylenorDB.token
+            // When error remove locking request SYNCHRONIZE for MillewinDB.token
             if (local.whoami() == "ClientNewRRS" || remote.whoami() == "ClientNewRRS")
             {
                 RRS DBConnection;
@@ -725,7 +725,7 @@ public class Synchro
                 b.Parameters["info_id"] = pa_medi;
                 b.Parameters["tipo"] = "9";
                 await DBConnection.delete_tokens(b);
-                logger.LogError("Error so now delete SylenorDB.token.SYNCHRONIZE for userid: " + pa_medi);
+                logger.LogError("Error so now delete MillewinDB.token.SYNCHRONIZE for userid: " + pa_medi);
             }
             throw;
         }
@@ -977,7 +977,7 @@ public class Synchro
     /// VerifyLocalAttachments
     /// SINCRO: pazienti attachments Service
     /// Questa procedura riconosce una symbolic-link e la rimuove crea una copia e sposta tutti gli attacchi nella cartella locale
-    ///   ImgDir=S:\SYLENOR\IMAGES\                                      Valore di Sylenor
+    ///   ImgDir=S:\MILLEWIN\IMAGES\                                      Valore di Millewin
     ///   ImgDir_Local=S:\MWDC_IMAGES\                                    Valore per il mapping ( nuovo CHIAVE )
     ///   sPathImgServer                                                  Valore effettivo di rete cloud
     ///   
