@@ -9,8 +9,7 @@ public static class StringExtensions
         {
             foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += string.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
+                hex += string.Format("{0:x2}", Convert.ToUInt32(c));
             }
         }
         catch
@@ -26,7 +25,7 @@ public static class StringExtensions
 
         while (hexString.Length > 0)
         {
-            text = text.Append(Convert.ToChar(Convert.ToUInt32(hexString.Substring(0, 2), 16)).ToString());
+            text.Append(Convert.ToChar(Convert.ToUInt32(hexString.Substring(0, 2), 16)));
             hexString = hexString.Substring(2, hexString.Length - 2);
         }
         return text.ToString();
